@@ -517,6 +517,8 @@ namespace Quadaren
         {
             if (!Directory.Exists(dir))
                 Directory.CreateDirectory(dir);
+            if (!OperatingSystem.IsWindows())
+                return;
             DirectoryInfo dInfo = new DirectoryInfo(dir);
             DirectorySecurity dSecurity = dInfo.GetAccessControl();
             dSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
