@@ -172,15 +172,22 @@ public class WorkerTests
         public void Dispose() { process.Kill(); File.Delete(ConfigFile); }
     }
 
+    // Starts the service with its HostIP on the stand-in; returns the service's port.
+    static async Task<int> StartAgainst(Firewall firewall, string apikey = "key", LogCapture? logs = null)
+    {
+        int port = FreePort();
+        WriteConfig(port, "127.0.0.1:" + firewall.Port, apikey: apikey);
+        await StartService(logs);
+        return port;
+    }
+
     static string Address(JObject config, string list, int index) => (string)config[list]!["rule"]![index]!["source"]!["address"]!;
 
     [Fact]
     public async Task APostWithANewIpRewritesTheUsersRulesAndReloadsTheFilter()
     {
         using var firewall = new Firewall();
-        int port = FreePort();
-        WriteConfig(port, "127.0.0.1:" + firewall.Port);
-        await StartService();
+        int port = await StartAgainst(firewall);
 
         Assert.Equal("127.0.0.1", await Send(port, HttpMethod.Post, ClientPost("alice", "127.0.0.1")));
         var config = firewall.Config();
@@ -195,9 +202,7 @@ public class WorkerTests
     public async Task APostWithTheStoredIpChangesNothing()
     {
         using var firewall = new Firewall();
-        int port = FreePort();
-        WriteConfig(port, "127.0.0.1:" + firewall.Port);
-        await StartService();
+        int port = await StartAgainst(firewall);
 
         await Send(port, HttpMethod.Post, ClientPost("alice", "198.51.100.10"));
         Assert.Contains("config_get: auth accepted", firewall.Output());
@@ -208,10 +213,8 @@ public class WorkerTests
     public async Task AWrongKeyIsRefusedAndLogged()
     {
         using var firewall = new Firewall();
-        int port = FreePort();
-        WriteConfig(port, "127.0.0.1:" + firewall.Port, apikey: "wrong");
         var logs = new LogCapture();
-        await StartService(logs);
+        int port = await StartAgainst(firewall, "wrong", logs);
 
         await Send(port, HttpMethod.Post, ClientPost("alice", "127.0.0.1"));
         Assert.Contains("config_get: auth refused", firewall.Output());
