@@ -42,8 +42,8 @@ public class WorkerTests
 
     static string B64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
 
-    static void WriteConfig(int port, string hostIp = "127.0.0.1:1", string secret = "secret", string apikey = "key", string? rawKey = null) =>
-        File.WriteAllText(Dir + "Config.ini", $"[pfSense]\nHostIP={hostIp}\nUTCTime=True\n\n[RestAPI]\nSecret={B64(secret)}\nAPIKey={rawKey ?? B64(apikey)}\n\n[WebServer]\nListeningPort={port}\nLogging=True\n");
+    static void WriteConfig(int port, string hostIp = "127.0.0.1:1", string apikey = "key", string? rawKey = null) =>
+        File.WriteAllText(Dir + "Config.ini", $"[pfSense]\nHostIP={hostIp}\nUTCTime=True\n\n[RestAPI]\nSecret={B64("secret")}\nAPIKey={rawKey ?? B64(apikey)}\n\n[WebServer]\nListeningPort={port}\nLogging=True\n");
 
     // Hosts the Worker as Program.cs does, with a clean log file.
     static async Task<IHost> StartService(LogCapture? logs = null)
