@@ -110,8 +110,10 @@ namespace Quadaren
                     listener.Prefixes.Add(url);
                     listener.Start();
                     Task listenTask = HandleIncomingConnections();
-                    listenTask.GetAwaiter().GetResult();
-                    listener.Close();
+                    await listenTask.WaitAsync(stoppingToken);
+                }
+                catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
+                {
                 }
                 catch (HttpListenerException ex)
                 {
@@ -163,6 +165,10 @@ namespace Quadaren
                 {
                     WriteToFile("Error: " + ex.ToString());
                     _logger.LogError("Error: " + ex.ToString());
+                }
+                finally
+                {
+                    listener?.Close();
                 }
 
                 await Task.Delay(1000, stoppingToken);
@@ -323,7 +329,7 @@ namespace Quadaren
                 {
                     if
                     (
-                        ((string)entry["descr"]).Contains(descriptionPart)
+                        ((string)entry["descr"] ?? "").Contains(descriptionPart)
                     )
                     {
                         return jsonObject["data"]["config"]["filter"]["rule"][counter]["source"]["address"];
@@ -352,7 +358,7 @@ namespace Quadaren
                 {
                     if
                     (
-                        ((string)entry["descr"]).Contains(descriptionPart)
+                        ((string)entry["descr"] ?? "").Contains(descriptionPart)
                     )
                     {
                         jsonObject["data"]["config"]["filter"]["rule"][counter]["source"]["address"] = newIP;
@@ -365,7 +371,7 @@ namespace Quadaren
                 {
                     if
                     (
-                        ((string)entry["descr"]).Contains(descriptionPart)
+                        ((string)entry["descr"] ?? "").Contains(descriptionPart)
                     )
                     {
                         jsonObject["data"]["config"]["nat"]["rule"][counter]["source"]["address"] = newIP;
@@ -374,11 +380,11 @@ namespace Quadaren
                 }
                 Task<string> task2 = Api_request("config_set", "", JsonConvert.SerializeObject(jsonObject["data"]["config"]));
                 Task<string> task3 = Api_request("send_event", "[\"filter reload\"]", "", true);
-                return task2.Result + " => " + task2.Result;
+                return task2.Result + " => " + task3.Result;
             }
             catch
             {
-                return "";
+                throw;
             }
         }
         static string Sha256_hash(string value)
@@ -416,11 +422,8 @@ namespace Quadaren
             try
             {
                 string url = "https://" + pfSense + "/restapi/v1/?action=config_get";
-                // Create an HttpClient instance without certificate checking
-                var handler = new HttpClientHandler
-                {
-                    ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
-                };
+                // Create an HttpClient instance
+                var handler = new HttpClientHandler();
                 var httpClient = new HttpClient(handler);
 
                 // Create the request message
@@ -478,10 +481,7 @@ namespace Quadaren
             try
             {
                 string url = "https://" + pfSense + "/restapi/v1/?action=" + action;
-                var handler = new HttpClientHandler
-                {
-                    ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator
-                };
+                var handler = new HttpClientHandler();
                 var httpClient = new HttpClient(handler);
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
                 if (filterReload)
@@ -510,7 +510,7 @@ namespace Quadaren
             }
             catch
             {
-                return "";
+                throw;
             }
         }
         private static void CreateDirAndGrantAccess(string dir)
@@ -521,7 +521,7 @@ namespace Quadaren
                 return;
             DirectoryInfo dInfo = new DirectoryInfo(dir);
             DirectorySecurity dSecurity = dInfo.GetAccessControl();
-            dSecurity.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
+            dSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User!, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.NoPropagateInherit, AccessControlType.Allow));
             dInfo.SetAccessControl(dSecurity);
         }
         private static void WriteToFile(string Message)

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -107,13 +108,35 @@ public class WorkerTests
     }
 
     [Fact]
-    public async Task GetAnswersWithTheCallersIp()
+    public async Task GetAnswersWithTheCallersIpUntilTheServiceStops()
     {
         int port = FreePort();
         WriteConfig(port);
-        await StartService();
+        using var host = await StartService();
 
         Assert.Equal("127.0.0.1", await Send(port, HttpMethod.Get));
+        await host.StopAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        await Assert.ThrowsAsync<HttpRequestException>(() => Http.GetAsync($"http://127.0.0.1:{port}/"));
+    }
+
+    [Fact]
+    public async Task AClientGoneBeforeItsAnswerLeavesTheServiceAnswering()
+    {
+        int port = FreePort();
+        WriteConfig(port);
+        var logs = new LogCapture();
+        await StartService(logs);
+        await Send(port, HttpMethod.Get);
+
+        using (var client = new TcpClient())
+        {
+            await client.ConnectAsync(IPAddress.Loopback, port);
+            await client.GetStream().WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"));
+            client.LingerState = new LingerOption(true, 0);
+        }
+        // The write to the gone client fails; the service goes round its loop again.
+        await WaitFor(() => logs.Lines.Count(line => line.StartsWith("Service started")).ToString(), "2");
+        Assert.Equal("127.0.0.1", await Send(port, HttpMethod.Get).WaitAsync(TimeSpan.FromSeconds(20)));
     }
 
     [Fact]
@@ -150,26 +173,44 @@ public class WorkerTests
         Assert.Contains("Error: ", LogFile());
     }
 
-    // The pfSense stand-in from stubs/PfSense, started on 127.0.0.1 with the key "key" and the secret "secret".
+    // The pfSense stand-in from stubs/PfSense, started on 127.0.0.1 with the key "key" and the secret "secret";
+    // its certificate is trusted (in this user's root store) while it runs, unless trusted is false.
     sealed class Firewall : IDisposable
     {
         public readonly int Port = FreePort();
         public readonly string ConfigFile = Path.GetTempFileName();
         readonly Process process;
         readonly StringBuilder output = new();
+        readonly X509Certificate2 certificate;
 
-        public Firewall()
+        public Firewall(bool trusted = true)
         {
             File.Copy(Dir + "config.json", ConfigFile, true);
             process = Process.Start(new ProcessStartInfo("dotnet", [Dir + "PfSense.dll", Port.ToString(), "key", "secret", ConfigFile]) { RedirectStandardOutput = true })!;
             process.OutputDataReceived += (_, line) => { lock (output) output.AppendLine(line.Data); };
             process.BeginOutputReadLine();
             WaitFor(Output, "listening").Wait();
+            certificate = X509Certificate2.CreateFromPem(File.ReadAllText(Path.ChangeExtension(ConfigFile, ".pem")));
+            if (trusted)
+                RootStore(store => store.Add(certificate));
+        }
+
+        static void RootStore(Action<X509Store> change)
+        {
+            using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            change(store);
         }
 
         public string Output() { lock (output) return output.ToString(); }
         public JObject Config() => JObject.Parse(File.ReadAllText(ConfigFile));
-        public void Dispose() { process.Kill(); File.Delete(ConfigFile); }
+        public void Dispose()
+        {
+            process.Kill();
+            RootStore(store => store.Remove(certificate));
+            File.Delete(ConfigFile);
+            File.Delete(Path.ChangeExtension(ConfigFile, ".pem"));
+        }
     }
 
     // Starts the service with its HostIP on the stand-in; returns the service's port.
@@ -191,9 +232,9 @@ public class WorkerTests
 
         Assert.Equal("127.0.0.1", await Send(port, HttpMethod.Post, ClientPost("alice", "127.0.0.1")));
         var config = firewall.Config();
-        Assert.Equal("127.0.0.1", Address(config, "filter", 0));
+        Assert.Equal("127.0.0.1", Address(config, "filter", 1));
         Assert.Equal("127.0.0.1", Address(config, "nat", 0));
-        Assert.Equal("198.51.100.20", Address(config, "filter", 1));
+        Assert.Equal("198.51.100.20", Address(config, "filter", 2));
         Assert.Contains("send_event [\"filter reload\"]: auth accepted", await WaitFor(firewall.Output, "send_event"));
         Assert.Contains("IP change for [alice]: 198.51.100.10 => 127.0.0.1", LogFile());
     }
@@ -220,5 +261,17 @@ public class WorkerTests
         Assert.Contains("config_get: auth refused", firewall.Output());
         Assert.Contains(logs.Lines, line => line.StartsWith("Err #2"));
         Assert.Equal(File.ReadAllText(Dir + "config.json"), File.ReadAllText(firewall.ConfigFile));
+        Assert.DoesNotContain("IP change", LogFile());
+    }
+
+    [Fact]
+    public async Task AFirewallWhoseCertificateIsNotTrustedGetsNoRequest()
+    {
+        using var firewall = new Firewall(trusted: false);
+        int port = await StartAgainst(firewall);
+
+        await Send(port, HttpMethod.Post, ClientPost("alice", "127.0.0.1"));
+        Assert.DoesNotContain("config_get", firewall.Output());
+        Assert.DoesNotContain("IP change", LogFile());
     }
 }

@@ -1,8 +1,9 @@
 // Stand-in for a pfSense firewall's REST API (a device, so not rebuilt): only the calls Quadaren's Worker makes.
 // Usage: dotnet run --project stubs/PfSense -- <port> <apikey> <secret> <config.json>
 // Serves https://127.0.0.1:<port>/restapi/v1/?action=config_get|config_set|send_event with a self-signed
-// certificate made at start, checks the restapi-auth header, keeps the config in <config.json>, and prints
-// one line a request.
+// certificate made at start and written beside <config.json> as a .pem file (the service checks certificates,
+// so that file must be trusted), checks the restapi-auth header, keeps the config in <config.json>, and
+// prints one line a request.
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -13,8 +14,12 @@ string apikey = args[1], secret = args[2], configFile = args[3];
 string config = File.ReadAllText(configFile);
 
 using var rsa = RSA.Create(2048);
-var certificate = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-    .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+var certificateRequest = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+var names = new SubjectAlternativeNameBuilder();
+names.AddIpAddress(IPAddress.Loopback);
+certificateRequest.CertificateExtensions.Add(names.Build());
+var certificate = certificateRequest.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+File.WriteAllText(Path.ChangeExtension(configFile, ".pem"), certificate.ExportCertificatePem());
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.ClearProviders();
