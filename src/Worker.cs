@@ -346,46 +346,39 @@ namespace Quadaren
         }
         string SetIPFor(string descriptionPart, string newIP)
         {
-            try
+            Task<dynamic> task1 = Get_config();
+            var jsonObject = task1.Result;
+
+            Int32 counter;
+
+            counter = 0;
+            foreach (var entry in jsonObject["data"]["config"]["filter"]["rule"])
             {
-                Task<dynamic> task1 = Get_config();
-                var jsonObject = task1.Result;
-
-                Int32 counter;
-
-                counter = 0;
-                foreach (var entry in jsonObject["data"]["config"]["filter"]["rule"])
+                if
+                (
+                    ((string)entry["descr"] ?? "").Contains(descriptionPart)
+                )
                 {
-                    if
-                    (
-                        ((string)entry["descr"] ?? "").Contains(descriptionPart)
-                    )
-                    {
-                        jsonObject["data"]["config"]["filter"]["rule"][counter]["source"]["address"] = newIP;
-                    }
-                    counter++;
+                    jsonObject["data"]["config"]["filter"]["rule"][counter]["source"]["address"] = newIP;
                 }
-
-                counter = 0;
-                foreach (var entry in jsonObject["data"]["config"]["nat"]["rule"])
-                {
-                    if
-                    (
-                        ((string)entry["descr"] ?? "").Contains(descriptionPart)
-                    )
-                    {
-                        jsonObject["data"]["config"]["nat"]["rule"][counter]["source"]["address"] = newIP;
-                    }
-                    counter++;
-                }
-                Task<string> task2 = Api_request("config_set", "", JsonConvert.SerializeObject(jsonObject["data"]["config"]));
-                Task<string> task3 = Api_request("send_event", "[\"filter reload\"]", "", true);
-                return task2.Result + " => " + task3.Result;
+                counter++;
             }
-            catch
+
+            counter = 0;
+            foreach (var entry in jsonObject["data"]["config"]["nat"]["rule"])
             {
-                throw;
+                if
+                (
+                    ((string)entry["descr"] ?? "").Contains(descriptionPart)
+                )
+                {
+                    jsonObject["data"]["config"]["nat"]["rule"][counter]["source"]["address"] = newIP;
+                }
+                counter++;
             }
+            Task<string> task2 = Api_request("config_set", "", JsonConvert.SerializeObject(jsonObject["data"]["config"]));
+            Task<string> task3 = Api_request("send_event", "[\"filter reload\"]", "", true);
+            return task2.Result + " => " + task3.Result;
         }
         static string Sha256_hash(string value)
         {
@@ -478,39 +471,32 @@ namespace Quadaren
         }
         private async Task<string> Api_request(string action, string parameters, string data, Boolean filterReload = false)
         {
-            try
-            {
-                string url = "https://" + pfSense + "/restapi/v1/?action=" + action;
-                var handler = new HttpClientHandler();
-                var httpClient = new HttpClient(handler);
-                var request = new HttpRequestMessage(HttpMethod.Get, url);
-                if (filterReload)
-                    request.Content = new StringContent(parameters);
-                else
-                    request.Content = new StringContent(data);
-                request.Headers.Add("restapi-auth", Auth_gen(utcTime));
-                var response = await httpClient.SendAsync(request);
-                // Ensure the request was successful
-                response.EnsureSuccessStatusCode();
+            string url = "https://" + pfSense + "/restapi/v1/?action=" + action;
+            var handler = new HttpClientHandler();
+            var httpClient = new HttpClient(handler);
+            var request = new HttpRequestMessage(HttpMethod.Get, url);
+            if (filterReload)
+                request.Content = new StringContent(parameters);
+            else
+                request.Content = new StringContent(data);
+            request.Headers.Add("restapi-auth", Auth_gen(utcTime));
+            var response = await httpClient.SendAsync(request);
+            // Ensure the request was successful
+            response.EnsureSuccessStatusCode();
 
-                // Read the response content as a string
-                string content = await response.Content.ReadAsStringAsync();
-                request.Dispose();
-                response.Dispose();
-                handler.Dispose();
-                dynamic jsonObject = JsonConvert.DeserializeObject(content);
-                if (jsonObject != null)
-                {
-                    return jsonObject["message"];
-                }
-                else
-                {
-                    return "";
-                }
-            }
-            catch
+            // Read the response content as a string
+            string content = await response.Content.ReadAsStringAsync();
+            request.Dispose();
+            response.Dispose();
+            handler.Dispose();
+            dynamic jsonObject = JsonConvert.DeserializeObject(content);
+            if (jsonObject != null)
             {
-                throw;
+                return jsonObject["message"];
+            }
+            else
+            {
+                return "";
             }
         }
         private static void CreateDirAndGrantAccess(string dir)
