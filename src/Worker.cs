@@ -109,8 +109,7 @@ namespace Quadaren
                     listener = new HttpListener();
                     listener.Prefixes.Add(url);
                     listener.Start();
-                    Task listenTask = HandleIncomingConnections();
-                    await listenTask.WaitAsync(stoppingToken);
+                    await HandleIncomingConnections().WaitAsync(stoppingToken);
                 }
                 catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
                 {
@@ -140,12 +139,12 @@ namespace Quadaren
                             "Couldn't listen on port: " + IniFileManager.IniReadValue("WebServer", "ListeningPort") +
                             "\n\n" +
                             "Port:" + IniFileManager.IniReadValue("WebServer", "ListeningPort") + " is already in use" +
-                            "" + ex.Message
+                            ex.Message
                         );
                         _logger.LogError("Couldn't listen on port: " + IniFileManager.IniReadValue("WebServer", "ListeningPort") +
                             "\n\n" +
                             "Port:" + IniFileManager.IniReadValue("WebServer", "ListeningPort") + " is already in use" +
-                            "" + ex.Message);
+                            ex.Message);
                     }
 
                     else
@@ -154,11 +153,11 @@ namespace Quadaren
                         (
                             "Couldn't listen on port: " + IniFileManager.IniReadValue("WebServer", "ListeningPort") +
                             "\n\n" +
-                            "" + ex.Message
+                            ex.Message
                         );
                         _logger.LogError("Couldn't listen on port: " + IniFileManager.IniReadValue("WebServer", "ListeningPort") +
                         "\n\n" +
-                        "" + ex.Message);
+                        ex.Message);
                     }
                 }
                 catch (Exception ex)
@@ -282,7 +281,7 @@ namespace Quadaren
                         }
 
                         // Write the response info
-                        byte[] data1 = Encoding.UTF8.GetBytes(string.Format(pageData));
+                        byte[] data1 = Encoding.UTF8.GetBytes(pageData);
                         resp.ContentType = "text/html";
                         resp.ContentEncoding = Encoding.UTF8;
                         resp.ContentLength64 = data1.LongLength;
@@ -306,7 +305,7 @@ namespace Quadaren
             {
                 CreateDirAndGrantAccess(ConfigFolder);
                 StringBuilder temp = new StringBuilder(255);
-                GetPrivateProfileString(Section, Key, "", temp, 255, ConfigFolder + "Config.ini");
+                GetPrivateProfileString(Section, Key, "", temp, temp.Capacity, ConfigFolder + "Config.ini");
                 return temp.ToString();
             }
         }
@@ -321,8 +320,7 @@ namespace Quadaren
         {
             try
             {
-                Task<dynamic> task1 = Get_config();
-                var jsonObject = task1.Result;
+                var jsonObject = Get_config().Result;
 
                 Int32 counter = 0;
                 foreach (var entry in jsonObject["data"]["config"]["filter"]["rule"])
@@ -346,8 +344,7 @@ namespace Quadaren
         }
         string SetIPFor(string descriptionPart, string newIP)
         {
-            Task<dynamic> task1 = Get_config();
-            var jsonObject = task1.Result;
+            var jsonObject = Get_config().Result;
 
             Int32 counter;
 
@@ -447,8 +444,7 @@ namespace Quadaren
                 }
                 else
                 {
-                    dynamic emptyObject = new object();
-                    return emptyObject;
+                    return new object();
                 }
             }
             catch (Exception ex)
@@ -465,8 +461,7 @@ namespace Quadaren
                     _logger.LogError("Err #2: " + ex.Message);
                 }
 
-                dynamic emptyObject = new object();
-                return emptyObject;
+                return new object();
             }
         }
         private async Task<string> Api_request(string action, string parameters, string data, Boolean filterReload = false)
