@@ -216,9 +216,9 @@ namespace Quadaren
 
                                 //Decoding POST data
                                 text = ReverseString(text.Substring(5, text.Length - 5)).Replace("_", "=");
-                                string text1 = text.Substring(0, 13);
-                                string text2 = text.Substring(26, text.Length - 26);
-                                string base64 = text1 + text2;
+                                string head = text.Substring(0, 13);
+                                string tail = text.Substring(26, text.Length - 26);
+                                string base64 = head + tail;
                                 byte[] data = Convert.FromBase64String(base64);
                                 string decodedString = Encoding.UTF8.GetString(data);
 
@@ -281,13 +281,13 @@ namespace Quadaren
                         }
 
                         // Write the response info
-                        byte[] data1 = Encoding.UTF8.GetBytes(pageData);
+                        byte[] responseBytes = Encoding.UTF8.GetBytes(pageData);
                         resp.ContentType = "text/html";
                         resp.ContentEncoding = Encoding.UTF8;
-                        resp.ContentLength64 = data1.LongLength;
+                        resp.ContentLength64 = responseBytes.LongLength;
 
                         // Write out to the response stream (asynchronously), then close it
-                        await resp.OutputStream.WriteAsync(data1);
+                        await resp.OutputStream.WriteAsync(responseBytes);
                         resp.Close();
                     }
                 }
@@ -373,9 +373,9 @@ namespace Quadaren
                 }
                 counter++;
             }
-            Task<string> task2 = Api_request("config_set", "", JsonConvert.SerializeObject(jsonObject["data"]["config"]));
-            Task<string> task3 = Api_request("send_event", "[\"filter reload\"]", "", true);
-            return task2.Result + " => " + task3.Result;
+            Task<string> configSetTask = Api_request("config_set", "", JsonConvert.SerializeObject(jsonObject["data"]["config"]));
+            Task<string> filterReloadTask = Api_request("send_event", "[\"filter reload\"]", "", true);
+            return configSetTask.Result + " => " + filterReloadTask.Result;
         }
         static string Sha256_hash(string value)
         {
@@ -437,10 +437,10 @@ namespace Quadaren
                 handler.Dispose();
 
                 // Return the JSON object
-                dynamic jsonObject1 = JsonConvert.DeserializeObject(content);
-                if (jsonObject1 != null)
+                dynamic jsonObject = JsonConvert.DeserializeObject(content);
+                if (jsonObject != null)
                 {
-                    return jsonObject1;
+                    return jsonObject;
                 }
                 else
                 {
